@@ -292,7 +292,7 @@ namespace UIProject
         }
 
         [STAThreadAttribute]
-        internal static int main()
+        internal static int Main()
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
