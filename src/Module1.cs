@@ -236,8 +236,8 @@ namespace UIProject
             data[1] = 0x03;
             data[2] = 0xB4;
             data[3] = 0x26;
-            data[3] = 0x00;
-            data[3] = 0xDC;
+            data[4] = 0x00;
+            data[5] = 0xDC;
             // Byte 1 is 3, so the checksum covers bytes 0 to 4 and is written to index 5.
             SetInfinityInputChecksum(input);
             return data;
