@@ -123,7 +123,7 @@ namespace UIProject
         /// The buffer is always 32 bytes. Header byte 1 is 6, so the checksum covers bytes 0 to 7
         /// and sits at index 8, matching setChecksum's rule.
         /// </summary>
-        internal static void SetInfinityColor(InfinityPortal* portal, sbyte platform, sbyte r, sbyte g, sbyte b)
+        internal static libusb_error SetInfinityColor(InfinityPortal* portal, sbyte platform, sbyte r, sbyte g, sbyte b)
         {
             byte* packet = (byte*)Marshal.AllocHGlobal(32);
             for (int i = 0; i < 32; i++)
@@ -155,14 +155,14 @@ namespace UIProject
                 packet[12 + i] = InfinityCommandTrailer[i];
             }
 
-            SendPacket(portal, packet);
+            return SendPacket(portal, packet);
         }
 
         /// <summary>
         /// Header byte 1 is 9, so the checksum covers bytes 0 to 10 and sits at index 11. The
         /// colour bytes therefore start at index 8, not at index 5 as in SetInfinityColor.
         /// </summary>
-        internal static void FlashInfinityColor(InfinityPortal* portal, sbyte platform, byte onLen, byte offLen, byte pulseCnt, sbyte r, sbyte g, sbyte b)
+        internal static libusb_error FlashInfinityColor(InfinityPortal* portal, sbyte platform, byte onLen, byte offLen, byte pulseCnt, sbyte r, sbyte g, sbyte b)
         {
             byte* packet = (byte*)Marshal.AllocHGlobal(32);
             for (int i = 0; i < 32; i++)
@@ -197,7 +197,7 @@ namespace UIProject
             packet[24] = 0x28;
             packet[27] = 0x44;
 
-            SendPacket(portal, packet);
+            return SendPacket(portal, packet);
         }
 
         /// <summary>

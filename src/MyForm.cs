@@ -54,13 +54,11 @@ namespace UIProject
             };
             setColor.Click += (sender, e) =>
             {
-                SetInfinityColor(portal, Value(platform), Value(red), Value(green), Value(blue));
-                ShowSent(sender, libusb_error.LIBUSB_SUCCESS);
+                ShowSent(sender, SetInfinityColor(portal, Value(platform), Value(red), Value(green), Value(blue)));
             };
             flash.Click += (sender, e) =>
             {
-                FlashInfinityColor(portal, Value(platform), (byte)onLen.Value, (byte)offLen.Value, (byte)pulseCnt.Value, Value(red), Value(green), Value(blue));
-                ShowSent(sender, libusb_error.LIBUSB_SUCCESS);
+                ShowSent(sender, FlashInfinityColor(portal, Value(platform), (byte)onLen.Value, (byte)offLen.Value, (byte)pulseCnt.Value, Value(red), Value(green), Value(blue)));
             };
             FormClosed += (sender, e) =>
             {

@@ -100,6 +100,20 @@ namespace UIProject.Tests
         }
 
         [Fact]
+        public void SetColourAndFlashShowAFailedSend()
+        {
+            Environment.SetEnvironmentVariable("PORTAL", "infinity");
+            form.connect.PerformClick();
+            // The stand-in fails a transfer when it cannot open its log, as a portal pulled out would.
+            Environment.SetEnvironmentVariable("PORTAL_LOG", Path.GetTempPath());
+            foreach (Button button in new[] { form.setColor, form.flash })
+            {
+                button.PerformClick();
+                Assert.Equal("LIBUSB_ERROR_IO: Input/Output Error", form.status.Text);
+            }
+        }
+
+        [Fact]
         public void ClosingTheWindowEndsTheProgram()
         {
             // A domain of its own gives the program its own WinForms state, as a process would.
