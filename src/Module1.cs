@@ -299,10 +299,9 @@ namespace UIProject
             // The form is shown without being passed to Application.Run. The message loop
             // therefore keeps running until Application.Exit is called, and the form is disposed
             // only after that.
-            var TmpForm = new MyForm();
-            using (var TmpForm1 = TmpForm)
+            using (var form = new MyForm())
             {
-                TmpForm.Show();
+                form.Show();
                 Application.Run();
             }
 
