@@ -260,12 +260,11 @@ namespace UIProject
         }
 
         /// <summary>
-        /// Assumes the first field of PortalConnection is the device handle pointer. Setting it to
-        /// null marks the connection as not open.
+        /// Setting the device handle to null marks the connection as not open.
         /// </summary>
         internal static PortalConnection* InitPortalConnection(PortalConnection* connection)
         {
-            *(libusb_device_handle**)connection = null;
+            connection->handle = null;
             return connection;
         }
 
@@ -284,11 +283,11 @@ namespace UIProject
         }
 
         /// <summary>
-        /// Passes the handle stored in the first field of the connection to libusb_close.
+        /// Passes the connection's device handle to libusb_close.
         /// </summary>
         internal static void ClosePortalConnection(PortalConnection* connection)
         {
-            libusb_close(*(libusb_device_handle**)connection);
+            libusb_close(connection->handle);
         }
 
         [STAThreadAttribute]

@@ -1,8 +1,5 @@
 namespace UIProject
 {
-    /// <summary>
-    /// An open portal. The device handle must stay the first field.
-    /// </summary>
     internal unsafe struct PortalConnection
     {
         internal libusb_device_handle* handle;
